@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class AtlasName : MonoBehaviour
+{
+    public string atlasName;
+}

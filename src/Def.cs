@@ -1,0 +1,7 @@
+public class Def
+{
+    public class Event
+    {
+        public const int UpdateOptionalSucceeded = EventCode.EVENT_REQUEST_OPT_DESC;
+    }
+}
