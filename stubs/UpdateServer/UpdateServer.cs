@@ -50,7 +50,9 @@ public static class UpdateServer
         string path = ctx.Request.Url.AbsolutePath;
         string release = Path.Combine(folder, ctx.Request.QueryString["project"] ?? "", ctx.Request.QueryString["model"] ?? "");
         string[] urls = { root + "/files/", root + "/alt/" };
-        Dictionary<string, string> files = ReleaseFiles(release);
+        bool fileRoute = path.StartsWith("/files/") || path.StartsWith("/alt/");
+        string file = fileRoute ? folder + path.Substring(path.IndexOf('/', 1)) : null;
+        Dictionary<string, string> files = fileRoute ? null : ReleaseFiles(release);
         MemoryStream body = new MemoryStream();
         if (path == "/latestupdatetime")
         {
@@ -84,9 +86,9 @@ public static class UpdateServer
         {
             WriteOptionals(body, files, "optional/");
         }
-        else if ((path.StartsWith("/files/") || path.StartsWith("/alt/")) && File.Exists(folder + path.Substring(path.IndexOf('/', 1))))
+        else if (fileRoute && File.Exists(file))
         {
-            body.Write(Piplz(File.ReadAllBytes(folder + path.Substring(path.IndexOf('/', 1)))));
+            body.Write(Piplz(File.ReadAllBytes(file)));
         }
         else
         {
