@@ -1,4 +1,4 @@
-// The host's part: plays the Unity player that loads the game. Usage: Example <cache folder>
+// The host's part: plays the Unity player that loads the game and runs the game's Lua code. Usage: Example <cache folder> [<Lua file>]
 using System;
 using System.IO;
 using System.Threading;
@@ -10,8 +10,23 @@ Application.streamingAssetsPath = src + "/StreamingAssets";
 Application.persistentDataPath = Directory.CreateDirectory(args[0]).FullName;
 
 new GameObject("GameMain").AddComponent<GameMain>();
-while (MonoBehaviour.Step())
+Run();
+if (args.Length > 1)
 {
-    Thread.Sleep(1);
+    KeraLua.Lua lua = KeraLua.Lua.FromIntPtr(LuaScriptMgr.Instance.L);
+    if (lua.DoFile(args[1]))
+    {
+        Console.WriteLine(lua.ToString(-1, false));
+    }
+    lua.SetTop(0);
+    Run();
 }
-Console.WriteLine("updateStatus=" + AssetBundleUpdator.updateStatus + " " + AssetBundleUpdator.updateErrorMessage);
+Console.WriteLine("updateStatus=" + AssetBundleUpdator.updateStatus + (AssetBundleUpdator.updateStatus < 0 ? " " + AssetBundleUpdator.updateErrorMessage : ""));
+
+static void Run()
+{
+    while (MonoBehaviour.Step())
+    {
+        Thread.Sleep(1);
+    }
+}
