@@ -54,7 +54,7 @@ public class ResourceManager
             string path = GameConfig.dataPath + "assets" + filename;
             SLog.info ("WithZLib:" + path);
             data = LZMA.LoadFileFromAPK (GameConfig.dataPath, "assets" + filename);
-            SLog.info ("data.Length = " + data.Length);
+            SLog.info ("data.Length = " + data?.Length);
         } else if (Application.platform == RuntimePlatform.WindowsPlayer) {
             string path = GameConfig.dataPath + filename;
             SLog.info ("ReadFileFromApp2:.." + path);
@@ -214,7 +214,7 @@ public class ResourceManager
             return prefabCache [path] as GameObject;
         }
 		GameObject go = AssetBundleManager.LoadResourceSync (path) as GameObject;
-        if (cachePrefab) {
+        if (cachePrefab && go) {
             prefabCache [path] = go;
         }
         if (go == (GameObject)null) {
@@ -341,7 +341,8 @@ public class ResourceManager
                 }
                 if (!saveOK) {
                     if (retryCount == 0) {
-                        yield return requestRes (resName, fileName, 1);
+                        yield return requestRes (resName, "/" + fileName, 1);
+                        yield break;
                     } else {
                         LuaScriptMgr.SendEventToLua (-111, "optional file save failed2", resName);
                         yield break;
@@ -350,7 +351,8 @@ public class ResourceManager
                 yield return 0;
                 if (!File.Exists (savePath)) {
                     if (retryCount == 0) {
-                        yield return requestRes (resName, fileName, 1);
+                        yield return requestRes (resName, "/" + fileName, 1);
+                        yield break;
                     } else {
                         LuaScriptMgr.SendEventToLua (-111, "optional file save failed", resName);
                         yield break;

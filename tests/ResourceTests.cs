@@ -122,6 +122,7 @@ public class ResourceTests
         try
         {
             Assert.Equal("apk", Text(ResourceManager.ReadFileFromApp("d/g.txt")));
+            Assert.Null(ResourceManager.ReadFileFromApp("d/none.txt"));
         }
         finally
         {
@@ -145,7 +146,9 @@ public class ResourceTests
 
         Assert.Same(hero, ResourceManager.Load("Prefab/Hero"));
         Assert.Same(hero, ResourceManager.LoadGO("Prefab/Hero"));
-        Assert.Null(ResourceManager.LoadGO("Prefab/None"));
+        Assert.Null(ResourceManager.LoadGO("Prefab/None", false, true));
+        Play.Bundle("prefab/none", new GameObject("None"));
+        Assert.Equal("None", ResourceManager.LoadGO("Prefab/None", false, true).name);
         Assert.Equal("Hero(Clone)", ResourceManager.getPrefab("Hero").name);
         GameObject parent = new GameObject("parent");
         GameObject placed = ResourceManager.getPrefab("Prefab/Hero", parent);

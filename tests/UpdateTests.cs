@@ -96,6 +96,11 @@ public class UpdateTests
         Play.Check(server);
         Play.Lua(Play.Events);
         Assert.False(ResourceManager.checkOptionalFile("optional/c"));
+        Directory.CreateDirectory(Play.Cache + "/optional/c.unz");
+        ResourceManager.doRequestRes("c", "/optional/c.unz", 0);
+        Play.Run();
+        Assert.False(File.Exists(Play.Cache + "/optional/c.unz.md5"));
+        Directory.Delete(Play.Cache + "/optional/c.unz");
         ResourceManager.doRequestRes("c", "/optional/c.unz", 0);
         Play.Run();
         Assert.Equal("optional", File.ReadAllText(Play.Cache + "/optional/c.unz"));
@@ -104,7 +109,7 @@ public class UpdateTests
 
         ResourceManager.doRequestRes("x", "/a.unz", 0);
         Play.Run();
-        Assert.Equal("-110,c|-111,is not a optional file,x", Play.Lua("return table.concat(events, '|')"));
+        Assert.Equal("-111,optional file save failed2,c|-110,c|-111,is not a optional file,x", Play.Lua("return table.concat(events, '|')"));
     }
 
     static byte[] Table(params string[] values)
