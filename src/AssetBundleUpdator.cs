@@ -379,8 +379,8 @@ public class AssetBundleUpdator
                 SLog.info("cmpUrl=" + vcUrl);
                 using (UnityWebRequest glutreq = new UnityWebRequest(vcUrl, "Post"))
                 {
-                    glutreq.uploadHandler = (UploadHandler)new UploadHandlerRaw(buff);
-                    glutreq.downloadHandler = (DownloadHandler)new DownloadHandlerBuffer();
+                    glutreq.uploadHandler = new UploadHandlerRaw(buff);
+                    glutreq.downloadHandler = new DownloadHandlerBuffer();
 
                     yield return glutreq.SendWebRequest();
                     if (glutreq.isDone && glutreq.downloadHandler.isDone && string.IsNullOrEmpty(glutreq.error))

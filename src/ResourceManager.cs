@@ -217,7 +217,7 @@ public class ResourceManager
         if (cachePrefab && go) {
             prefabCache [path] = go;
         }
-        if (go == (GameObject)null) {
+        if (go == null) {
                         Debug.LogError ("Not found prefab=" + path);
         }
         if (go == null) {
