@@ -322,7 +322,7 @@ public class ResourceManager
                 }
                 if (fileName.StartsWith("/")) fileName = fileName.Substring(1);
                 if (!AssetFileManager.optionalsTable.ContainsKey (fileName)) {
-                    LuaScriptMgr.SendEventToLua(-111, "is not a optional file", resName);
+                    LuaScriptMgr.SendEventToLua(EventCode.EVENT_REQUEST_RES_FAILED, "is not a optional file", resName);
                     yield break;
                 }
                 if (AssetFileManager.IsPIPLZ (data)) {
@@ -344,7 +344,7 @@ public class ResourceManager
                         yield return requestRes (resName, "/" + fileName, 1);
                         yield break;
                     } else {
-                        LuaScriptMgr.SendEventToLua (-111, "optional file save failed2", resName);
+                        LuaScriptMgr.SendEventToLua (EventCode.EVENT_REQUEST_RES_FAILED, "optional file save failed2", resName);
                         yield break;
                     }
                 }
@@ -354,7 +354,7 @@ public class ResourceManager
                         yield return requestRes (resName, "/" + fileName, 1);
                         yield break;
                     } else {
-                        LuaScriptMgr.SendEventToLua (-111, "optional file save failed", resName);
+                        LuaScriptMgr.SendEventToLua (EventCode.EVENT_REQUEST_RES_FAILED, "optional file save failed", resName);
                         yield break;
                     }
                 }
@@ -366,12 +366,12 @@ public class ResourceManager
                 } else {
                     optCache.Add (resFileName, md5);
                 }
-                LuaScriptMgr.SendEventToLua (-110, resName);
+                LuaScriptMgr.SendEventToLua (EventCode.EVENT_REQUEST_RES_OK, resName);
             } else {
                 if (retryCount == 0) {
                     yield return requestRes (resName, fileName, 1);
                 } else {
-                    LuaScriptMgr.SendEventToLua (-111, "optional file download failed", resName);
+                    LuaScriptMgr.SendEventToLua (EventCode.EVENT_REQUEST_RES_FAILED, "optional file download failed", resName);
                 }
             }
         }
