@@ -342,16 +342,16 @@ public class AssetBundleUpdator
                     vcUrl += "&version=" + UnityWebRequest.EscapeURL(vmd5);
 
                     SLog.info("cmpUrl=" + vcUrl);
-                    using (UnityWebRequest glutreq = UnityWebRequest.Get(vcUrl))
+                    using (UnityWebRequest vcreq = UnityWebRequest.Get(vcUrl))
                     {
-                        yield return glutreq.SendWebRequest();
-                        if (glutreq.isDone && glutreq.downloadHandler.isDone && string.IsNullOrEmpty(glutreq.error))
+                        yield return vcreq.SendWebRequest();
+                        if (vcreq.isDone && vcreq.downloadHandler.isDone && string.IsNullOrEmpty(vcreq.error))
                         {
-                            updateData = glutreq.downloadHandler.data;
+                            updateData = vcreq.downloadHandler.data;
                         }
                         else
                         {
-                            SLog.info("Simple version compare failed vcreq.error=" + glutreq.error);
+                            SLog.info("Simple version compare failed vcreq.error=" + vcreq.error);
                         }
                     }
                 }
@@ -377,26 +377,26 @@ public class AssetBundleUpdator
                 string vcUrl = url + "/versioncompare?apiversion=2&project=" + UnityWebRequest.EscapeURL(projectName) + "&model=" + UnityWebRequest.EscapeURL(model);
 
                 SLog.info("cmpUrl=" + vcUrl);
-                using (UnityWebRequest glutreq = new UnityWebRequest(vcUrl, "Post"))
+                using (UnityWebRequest vcreq = new UnityWebRequest(vcUrl, "Post"))
                 {
-                    glutreq.uploadHandler = new UploadHandlerRaw(buff);
-                    glutreq.downloadHandler = new DownloadHandlerBuffer();
+                    vcreq.uploadHandler = new UploadHandlerRaw(buff);
+                    vcreq.downloadHandler = new DownloadHandlerBuffer();
 
-                    yield return glutreq.SendWebRequest();
-                    if (glutreq.isDone && glutreq.downloadHandler.isDone && string.IsNullOrEmpty(glutreq.error))
+                    yield return vcreq.SendWebRequest();
+                    if (vcreq.isDone && vcreq.downloadHandler.isDone && string.IsNullOrEmpty(vcreq.error))
                     {
-                        updateData = glutreq.downloadHandler.data;
+                        updateData = vcreq.downloadHandler.data;
                     }
                     else
                     {
-                        if (!string.IsNullOrEmpty(glutreq.error))
+                        if (!string.IsNullOrEmpty(vcreq.error))
                         {
                             updateStatus = -4;
-                            SLog.error("Version compare failed: " + glutreq.error + " " + updateStatus);
-                            updateErrorMessage = GameConfig.getScriptText("VERSION_COMPARE_FAIL") + glutreq.error + "/" + url;
+                            SLog.error("Version compare failed: " + vcreq.error + " " + updateStatus);
+                            updateErrorMessage = GameConfig.getScriptText("VERSION_COMPARE_FAIL") + vcreq.error + "/" + url;
                             yield break;
                         }
-                        else if (!glutreq.isDone || !glutreq.downloadHandler.isDone)
+                        else if (!vcreq.isDone || !vcreq.downloadHandler.isDone)
                         {
                             updateStatus = -5;
                             SLog.error("Version compare failed: unknown error " + updateStatus);
