@@ -165,16 +165,16 @@ public class ResourceManager
 
     public static void initTexture (GameObject go)
     {                                                                                                          
-		AtlasName[] spites = go.GetComponentsInChildren<AtlasName>(true);
-		if (spites != null) {
-			for (int i = 0; i <  spites.Length; i++) {
-				if (!string.IsNullOrEmpty (spites [i].atlasName)) {
-                    Image image = spites[i].GetComponent<Image>();
+		AtlasName[] atlasNames = go.GetComponentsInChildren<AtlasName>(true);
+		if (atlasNames != null) {
+			for (int i = 0; i <  atlasNames.Length; i++) {
+				if (!string.IsNullOrEmpty (atlasNames [i].atlasName)) {
+                    Image image = atlasNames[i].GetComponent<Image>();
                     if (image) {
                         if (image.sprite)
                         {
-                            string spiteName = image.sprite.name.Replace("(Clone)", "");
-                            Sprite sp = getSprite(spites[i].atlasName, spiteName);
+                            string spriteName = image.sprite.name.Replace("(Clone)", "");
+                            Sprite sp = getSprite(atlasNames[i].atlasName, spriteName);
                             if (sp) 
                             {
                                 image.sprite = sp;
@@ -183,10 +183,10 @@ public class ResourceManager
 					}
 					else
 					{
-						SpriteRenderer spRender = spites [i].GetComponent<SpriteRenderer> ();
+						SpriteRenderer spRender = atlasNames [i].GetComponent<SpriteRenderer> ();
 						if (spRender && spRender.sprite) {
-							string spiteName = spRender.sprite.name.Replace("(Clone)","");
-							Sprite sp = getSprite (spites [i].atlasName, spiteName);
+							string spriteName = spRender.sprite.name.Replace("(Clone)","");
+							Sprite sp = getSprite (atlasNames [i].atlasName, spriteName);
 							if (sp) 
 							{
 								spRender.sprite = sp;
