@@ -583,18 +583,18 @@ public class AssetBundleUpdator
                 AssetBundleManager.OnFileBeginUpdate(opPaths[index]);
 
                 string saveFile = AssetFileManager.downloadPath + opPaths[index];
-                bool ret2 = false;
+                bool saveOK = false;
                 try
                 {
                     Directory.CreateDirectory(saveFile.Substring(0, saveFile.LastIndexOf('/')));
                     File.WriteAllBytes(saveFile, downData);
-                    ret2 = true;
+                    saveOK = true;
                 }
                 catch (Exception ex)
                 {
                     Debug.LogError(ex.Message);
                 }
-                if(!ret2)
+                if(!saveOK)
                 {
                     if (tryCount == 0 && altDownloadURL != null && altDownloadURL.Length > 0)
                     {
@@ -744,9 +744,9 @@ public class AssetBundleUpdator
             string source = sourceFile.Substring("jar:file://".Length, idx1-"jar:file://".Length);
             string entry = sourceFile.Substring(idx1 + 2);
             string dest = AssetFileManager.downloadPath + path;
-            bool[] result1 = new bool[1];
-            yield return GameMain.instance.StartCoroutine(AsyncUtil.CopyFileFromZipAsync(source, entry, dest, result1));
-            Debug.Log("CopyInnerFile: " + sourceFile + " to " + dest + ", result = " + result1[0]);
+            bool[] result = new bool[1];
+            yield return GameMain.instance.StartCoroutine(AsyncUtil.CopyFileFromZipAsync(source, entry, dest, result));
+            Debug.Log("CopyInnerFile: " + sourceFile + " to " + dest + ", result = " + result[0]);
         }
         else
         {
@@ -775,12 +775,12 @@ public class AssetBundleUpdator
             yield return req.SendWebRequest();
             if (req.isDone && req.downloadHandler.isDone && string.IsNullOrEmpty(req.error))
             {
-                byte[] binData1 = req.downloadHandler.data;
-                if (AssetFileManager.IsPIPLZ(binData1))
+                byte[] binData = req.downloadHandler.data;
+                if (AssetFileManager.IsPIPLZ(binData))
                 {
-                    binData1 = LZMA.Decompress(binData1);
+                    binData = LZMA.Decompress(binData);
                 }
-                MyBinaryReader br = new MyBinaryReader(new MemoryStream(binData1));
+                MyBinaryReader br = new MyBinaryReader(new MemoryStream(binData));
                 int optionalNum = br.readInt();
                 AssetFileManager.optionalsTable.Clear();
                 for (int i = 0; i < optionalNum; i++)
